@@ -1,0 +1,22 @@
+using QuareFen.IssueReporting.Collection;
+
+namespace QuareFen.IssueReporting;
+
+public sealed record IssueReport(
+    IssueReportKind Kind,
+    string Description,
+    string SupportCaseNumber,
+    bool IncludeDocument,
+    string DocumentName,
+    CopyIssueReportDocument CopyDocument,
+    IssueReportEntryPoint EntryPoint,
+    string ReporterEmail = null);
+
+public static class IssueReportKinds
+{
+    public static string TagValue(this IssueReportKind kind) => kind switch
+    {
+        IssueReportKind.Bug => "bug",
+        _ => "user-diagnostic-log"
+    };
+}
