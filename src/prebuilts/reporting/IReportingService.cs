@@ -16,7 +16,7 @@ public static class IssueReportKinds
 {
     public static string TagValue(this IssueReportKind kind) => kind switch
     {
-        IssueReportKind.Bug => "bug",
+        IssueReportKind.BugReport => "bug",
         _ => "user-diagnostic-log"
     };
 }
