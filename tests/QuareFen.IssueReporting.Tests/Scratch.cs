@@ -3,6 +3,7 @@
 using QuareFen.Core.Contracts.Interfaces;
 using QuareFen.IssueReporting.Collection;
 using QuareFen.IssueReporting.Upload;
+using QuareFen.Stubs;
 using QuareFen.Telemetry;
 
 namespace QuareFen.IssueReporting.Tests;
@@ -19,6 +20,10 @@ public sealed class Scratch : IDisposable, IIssueReportLogSources
 
     public string Staging => Path.Combine(Root, "staging");
 
+    public string Storage => Path.Combine(Root, "storage");
+
+    public string Sentry => Path.Combine(Root, "sentry");
+
     public IReadOnlyList<IssueReportLogSource> Enumerate() => [new IssueReportLogSource(Logs, "App")];
 
     /// <summary>Writes a file under the log folder, last written <paramref name="age"/> ago.</summary>
@@ -31,16 +36,19 @@ public sealed class Scratch : IDisposable, IIssueReportLogSources
         return path;
     }
 
-    public IssueReportCollector Collector(long budgetInBytes = 1024 * 1024) =>
+    public IssueReportCollector Collector(long budgetInBytes = 4 * 1024 * 1024) =>
         new(this, Origin, TimeProvider.System, Logger, Staging, budgetInBytes);
 
-    /// <summary>The service joined as an application joins it.</summary>
-    public IssueReportService Service()
+    /// <summary>
+    /// The service joined as an application joins it, uploading to the Cloud Storage stand-in
+    /// under <see cref="Storage"/> when <paramref name="tokens"/> is given.
+    /// </summary>
+    public IssueReportService Service(GoogleTokenService? tokens = null, IIssueReportUploadAuthorization? authorization = null)
     {
         GoogleCloudStorageUploader uploader = new(
-            new HttpClient(),
-            new ServiceAccountUploadAuthorization(),
-            new SentryIssueReportNotifier(new RecordingTelemetry(Path.Combine(Root, "sentry"))),
+            tokens is null ? new HttpClient() : new HttpClient(new CloudStorageHandler(Storage, tokens)),
+            authorization ?? new ServiceAccountUploadAuthorization(),
+            new SentryIssueReportNotifier(new RecordingTelemetry(Sentry)),
             Origin,
             TimeProvider.System,
             Logger);
@@ -57,4 +65,18 @@ public sealed class Scratch : IDisposable, IIssueReportLogSources
         }, IssueReportEntryPoint.HelpMenu, "user@example.com");
 
     public void Dispose() => Directory.Delete(Root, recursive: true);
+}
+
+/// <summary>Keeps every report in the order it was made, on the reporting thread.</summary>
+public sealed class RecordedProgress : IProgress<IssueReportProgress>
+{
+    public List<IssueReportProgress> Reports { get; } = [];
+
+    public void Report(IssueReportProgress value)
+    {
+        lock (Reports)
+        {
+            Reports.Add(value);
+        }
+    }
 }

@@ -16,7 +16,7 @@ public sealed class ServiceTests : IDisposable
         string destination = Path.Combine(scratch.Root, "saved", "report.zip");
         Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
         File.WriteAllText(destination, "an earlier attempt");
-        Progress progress = new();
+        RecordedProgress progress = new();
 
         IssueReportRun run = await scratch.Service().SaveAsync(scratch.Report(), destination, null, progress, CancellationToken.None);
 
@@ -45,19 +45,5 @@ public sealed class ServiceTests : IDisposable
     {
         Assert.Throws<ArgumentOutOfRangeException>(() => new IssueReportProgressWeights(-0.2, 1.2));
         Assert.Throws<ArgumentException>(() => new IssueReportProgressWeights(0.5, 0.6));
-    }
-
-    /// <summary>Keeps every report in the order it was made, on the reporting thread.</summary>
-    public sealed class Progress : IProgress<IssueReportProgress>
-    {
-        public List<IssueReportProgress> Reports { get; } = [];
-
-        public void Report(IssueReportProgress value)
-        {
-            lock (Reports)
-            {
-                Reports.Add(value);
-            }
-        }
     }
 }
