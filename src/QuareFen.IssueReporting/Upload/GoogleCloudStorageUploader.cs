@@ -72,7 +72,7 @@ public sealed class GoogleCloudStorageUploader : IIssueReportUploader
         ArgumentNullException.ThrowIfNull(report);
         DateTimeOffset created = clock.GetUtcNow();
         string prefix = IssueReportObjectPath.ForSubmission(report, origin, package.ReferenceId, created);
-        string metadataPath = Path.Combine(package.Folder, "metadata.txt");
+        string metadataPath = Path.Combine(package.Folder, IssueReportMetadata.FileName);
         List<string> files = [.. Directory.EnumerateFiles(package.Folder).Where(path => !string.Equals(path, metadataPath, StringComparison.OrdinalIgnoreCase))];
         try
         {
@@ -218,7 +218,7 @@ public sealed class GoogleCloudStorageUploader : IIssueReportUploader
             // facts only the result could supply, and is then sent through
             // the same path as the archive's own files.
             text = text.Replace(
-                "sentry-notified: pending",
+                IssueReportMetadata.SentryPending,
                 eventId is null ? "sentry-notified: false" : FormattableString.Invariant($"sentry-notified: true{Environment.NewLine}sentry-event-id: {eventId}"),
                 StringComparison.Ordinal);
             await File.WriteAllTextAsync(metadataPath, text, token).ConfigureAwait(false);

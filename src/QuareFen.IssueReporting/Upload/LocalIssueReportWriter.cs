@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using QuareFen.Core.Contracts.Interfaces;
+using QuareFen.IssueReporting.Collection;
 
 namespace QuareFen.IssueReporting.Upload;
 
@@ -38,13 +39,13 @@ public sealed class LocalIssueReportWriter(ILogger logger) : IIssueReportWriter
             foreach (string path in Directory.EnumerateFiles(package.Folder))
             {
                 string name = Path.GetFileName(path);
-                if (name == "logs.zip")
+                if (name == IssueReportCollector.ArchiveName)
                 {
                     CopyEntries(path, archive);
                     continue;
                 }
 
-                if (name == "metadata.txt")
+                if (name == IssueReportMetadata.FileName)
                     continue;
 
                 archive.CreateEntryFromFile(path, name);
